@@ -133,10 +133,13 @@ namespace Weltetor.Wildcat.Lockmanager.Sdk
                 new Lock(response?.Session, this, response?.LockSuccessCode ?? LockSuccessCode.RequestTimedout) :
                 new Lock(null, this, response?.LockSuccessCode ?? LockSuccessCode.RequestTimedout);
 
-            _heldLocks.TryAdd(key, lockObject);
+            if (lockObject.Successful)
+            {
+                _heldLocks.TryAdd(key, lockObject);
 
-            _lockContainer.RegisterLock(lockObject);
-            _locksActive?.Increase();
+                _lockContainer.RegisterLock(lockObject);
+                _locksActive?.Increase();
+            }
             return lockObject;
         }
 
