@@ -1,4 +1,4 @@
-// Takes, checks, names and releases two locks:
+// Takes, checks, names and releases two locks, with the hosted service that keeps them refreshed:
 // dotnet run --project examples/Weltetor.Wildcat.Lockmanager.Sdk.Example -- <address> <port> <user name> <password>
 using Serilog;
 
@@ -11,6 +11,8 @@ var client = new WildcatLockClient(connectionInfo, logger);
 using var lockContainer = new LockContainer(null);
 await using var lockManager = new LockManager(client, logger, lockContainer, null);
 var token = CancellationToken.None;
+using var hostedService = new TcpLockManagerHostedService(client, lockContainer, new TcpLockManagerHostedServiceDefaultOptions(), logger);
+await hostedService.StartAsync(token);
 var (first, second) = (Guid.NewGuid(), Guid.NewGuid());
 
 var firstLock = await lockManager.LockAsync(first, token);
@@ -28,3 +30,4 @@ Console.WriteLine($"ReleaseLockAsync {first}: {await lockManager.ReleaseLockAsyn
 await lockManager.ReleaseAll(token);
 Console.WriteLine($"ReleaseAll: {secondLock.WasLockReleased}");
 Console.WriteLine($"CheckIsLockedAsync {second}: {await lockManager.CheckIsLockedAsync(second)}");
+await hostedService.StopAsync(token);

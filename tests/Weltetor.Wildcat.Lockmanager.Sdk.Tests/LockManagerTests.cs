@@ -166,11 +166,44 @@ namespace Weltetor.Wildcat.Lockmanager.Sdk.Tests
             Assert.Equal(0, metrics["lockmanager_container_locks_count"]);
         }
 
+        [Fact]
+        public async Task HostedService_RefreshesAHeldLockBeforeItsLeaseRunsOut()
+        {
+            var key = Guid.NewGuid();
+            var (client, lockContainer) = (CreateClient(), new LockContainer(null));
+            await using var manager = CreateManager(client, lockContainer: lockContainer);
+            await using var observer = CreateManager();
+            var held = (Lock)await manager.LockAsync(key, None);
+            held.UpdateSession(new Session(held.SessionId!.Value, key, held.Name, TimeSpan.FromSeconds(5)), held.LockSuccessCode);
+
+            using var service = new TcpLockManagerHostedService(client, lockContainer, new TcpLockManagerHostedServiceDefaultOptions(), Logger.None);
+            await service.StartAsync(None);
+            Assert.True(SpinWait.SpinUntil(() => held.TimeRemaining > TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(5)));
+            await service.StopAsync(None);
+            Assert.True(await observer.CheckIsLockedAsync(key));
+        }
+
+        [Fact]
+        public async Task HostedService_WithADelaySet_ConnectsAgainAfterTheServerDropsTheConnection()
+        {
+            var (client, lockContainer) = (CreateClient(), new LockContainer(null));
+            await using var manager = CreateManager(client, lockContainer: lockContainer);
+            // A held lock keeps the service from idling for an hour
+            await manager.LockAsync(Guid.NewGuid(), None);
+
+            using var service = new TcpLockManagerHostedService(client, lockContainer, new ReconnectOptions(), Logger.None);
+            await service.StartAsync(None);
+            RestartServer();
+            Assert.False(client.IsConnected);
+            Assert.True(SpinWait.SpinUntil(() => client.IsConnected, TimeSpan.FromSeconds(5)));
+            await service.StopAsync(None);
+        }
+
         private WildcatLockClient CreateClient(string password = "secret") =>
             new(new LockServiceConnectionInfo("127.0.0.1", "user", password, _server.Port, 1, 1), Logger.None);
 
-        private LockManager CreateManager(WildcatLockClient? client = null, IMetricsManager? metrics = null) =>
-            new(client ?? CreateClient(), Logger.None, new LockContainer(metrics), metrics);
+        private LockManager CreateManager(WildcatLockClient? client = null, IMetricsManager? metrics = null, LockContainer? lockContainer = null) =>
+            new(client ?? CreateClient(), Logger.None, lockContainer ?? new LockContainer(metrics), metrics);
 
         /// <summary>
         /// Drops every connection, as a restarted lock server does
@@ -181,6 +214,11 @@ namespace Weltetor.Wildcat.Lockmanager.Sdk.Tests
             _server.Dispose();
             _server = new LockServer(port, "user", "secret");
             _server.Start();
+        }
+
+        private sealed class ReconnectOptions : ITcpLockManagerHostedServiceOptions
+        {
+            public TimeSpan HostedServiceStopDelay => TimeSpan.FromMilliseconds(100);
         }
     }
 }
