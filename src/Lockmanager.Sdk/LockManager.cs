@@ -105,7 +105,7 @@ namespace Weltetor.Wildcat.Lockmanager.Sdk
                 _locksPending?.Decrease();
             }
 
-            var lockObject = new Lock(response?.Session, this, response?.LockSuccessCode ?? LockSuccessCode.RequestTimedout);
+            var lockObject = new Lock(response.Session, this, response.LockSuccessCode);
             _heldLocks.TryAdd(key, lockObject);
             _lockContainer.RegisterLock(lockObject);
             _locksActive?.Increase();
@@ -130,8 +130,8 @@ namespace Weltetor.Wildcat.Lockmanager.Sdk
             var request = new TryGetLockRequest(key, null, leaseTime, waitTime, GetLockName(key));
             var response = await _lockServiceClient.TryGetLockAsync(request, cancellationToken);
             var lockObject = response.LockSuccessCode == LockSuccessCode.Successful ?
-                new Lock(response?.Session, this, response?.LockSuccessCode ?? LockSuccessCode.RequestTimedout) :
-                new Lock(null, this, response?.LockSuccessCode ?? LockSuccessCode.RequestTimedout);
+                new Lock(response.Session, this, response.LockSuccessCode) :
+                new Lock(null, this, response.LockSuccessCode);
 
             if (lockObject.Successful)
             {
